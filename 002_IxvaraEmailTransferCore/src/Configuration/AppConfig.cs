@@ -29,6 +29,16 @@ public sealed class JobResumeInfo
     public string JobId { get; set; } = "";
     public string DisplayName { get; set; } = "";
     public DateTimeOffset LastUpdatedUtc { get; set; } = DateTimeOffset.UtcNow;
+
+    /// <summary>
+    /// The job's state file and its last write time, filled in for the configuration window's list;
+    /// not stored in config.json.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string StateFilePath { get; set; } = "";
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public DateTime? LastModified { get; set; }
 }
 
 /// <summary>

@@ -1,0 +1,6 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace Ixvara.EmailTransfer.App.ViewModels;
+
+public abstract class ViewModelBase : ObservableObject {
+}

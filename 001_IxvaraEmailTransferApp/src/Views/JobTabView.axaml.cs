@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Ixvara.EmailTransfer.App.Views;
+
+public partial class JobTabView : UserControl
+{
+    public JobTabView()
+    {
+        InitializeComponent();
+    }
+}
