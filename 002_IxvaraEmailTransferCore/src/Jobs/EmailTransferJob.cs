@@ -227,21 +227,20 @@ public sealed class EmailTransferJob
     }
 
     /// <summary>
-    /// Turns an IMAP folder path into a relative local path: invalid filename characters become '_'
-    /// and the result is nested on '/' or '\'.
+    /// Turns an IMAP folder path into a relative local path: the path is nested on '/' or '\' and
+    /// invalid filename characters in each segment become '_'.
     /// </summary>
     private static string SanitizePath(string folderPath)
     {
-        // On Windows the invalid set holds both slashes, so there the whole path becomes one flat
-        // directory name; elsewhere '/' survives and nests.
-        foreach (var ch in Path.GetInvalidFileNameChars())
-        {
-            folderPath = folderPath.Replace(ch, '_');
-        }
-
+        // Split before replacing, since the invalid set holds '/' (and on Windows '\' too).
         var segments = folderPath.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
         for (var i = 0; i < segments.Length; i++)
         {
+            foreach (var ch in Path.GetInvalidFileNameChars())
+            {
+                segments[i] = segments[i].Replace(ch, '_');
+            }
+
             // A segment of only dots or spaces, such as ".." or ".", has its dots replaced so it
             // cannot step out of or stay in the parent directory.
             if (segments[i].Trim().Trim('.').Length == 0)
