@@ -83,8 +83,9 @@ public sealed partial class JobTabViewModel : ViewModelBase {
 
     JobId = state.JobId;
     DisplayName = state.DisplayName;
-    RunState = state.RunState;
-    // A job saved as Running was cut off mid-run, so it is shown as resumable rather than running.
+    // A job saved as Running was cut off mid-run, so it is shown as resumable rather than running,
+    // and restored as Cancelled so that it can be started again.
+    RunState = state.RunState == JobRunState.Running ? JobRunState.Cancelled : state.RunState;
     StatusText = state.RunState switch {
       JobRunState.Running   => "Resumable (was running)",
       JobRunState.Failed    => "Failed (resumable)",
