@@ -191,6 +191,7 @@ public sealed partial class JobTabViewModel : ViewModelBase {
     catch (OperationCanceledException) {
       RunState = JobRunState.Cancelled;
       StatusText = "Cancelled";
+      await PersistStateAsync(def, null);
     }
     catch (Exception ex) {
       RunState = JobRunState.Failed;
@@ -264,10 +265,10 @@ public sealed partial class JobTabViewModel : ViewModelBase {
 
   private async Task PersistStateAsync(EmailTransferJobDefinition def, Exception? error) {
     var now = DateTimeOffset.UtcNow;
-    // Saves are throttled to at most one per second. A call inside that window is dropped, and
-    // this includes the save on failure or cancel, so the stored snapshot can lag the last
-    // progress shown.
-    if (now - m_lastPersistUtc < TimeSpan.FromSeconds(1))
+    // Saves during a run are throttled to at most one per second, and a call inside that window is
+    // dropped, so the stored snapshot can lag the last progress shown. The save on failure or
+    // cancel always goes through.
+    if (RunState == JobRunState.Running && now - m_lastPersistUtc < TimeSpan.FromSeconds(1))
       return;
 
     m_lastPersistUtc = now;
