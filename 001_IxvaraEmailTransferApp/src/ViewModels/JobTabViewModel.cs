@@ -165,9 +165,11 @@ public sealed partial class JobTabViewModel : ViewModelBase {
       await Task.Run(async () => {
         await m_jobEngine.RunAsync(def, progress => {
           // Progress callbacks arrive on the worker thread, so all bound properties and the
-          // progress lines are updated on the UI thread. Each posted lambda is async void, so a
-          // failure while persisting here is not seen by the surrounding try.
-          Avalonia.Threading.Dispatcher.UIThread.Post(async () => {
+          // progress lines are updated on the UI thread. Invoke waits for that update, so the
+          // engine's shared snapshot is read before it changes again and every update comes before
+          // the run's end is shown. The save is not awaited, so a failure while persisting here
+          // is not seen by the surrounding try.
+          Avalonia.Threading.Dispatcher.UIThread.Invoke(async () => {
             CurrentFolder = progress.CurrentFolder;
             CurrentFolderTotal = progress.CurrentFolderTotal;
             CurrentFolderTransferred = progress.CurrentFolderTransferred;
