@@ -5,6 +5,8 @@ using Avalonia.VisualTree;
 using Ixvara.EmailTransfer.App.ViewModels;
 using Ixvara.EmailTransfer.App.Views;
 using Ixvara.EmailTransfer.Core.Cli;
+using Ixvara.EmailTransfer.Core.Configuration;
+using Ixvara.EmailTransfer.Core.Jobs;
 
 namespace Ixvara.EmailTransfer.Tests;
 
@@ -112,5 +114,26 @@ public class StartTests
 
         config.Close();
         window.Close();
+    }
+
+    [Fact]
+    public async Task MainWindow_RestoresUnfinishedJobs_AndADamagedStateFileDoesNotStopIt()
+    {
+        using var temp = new TempConfigStore();
+        var cfg = await temp.Store.LoadOrCreateAsync();
+        cfg.UnfinishedJobs.Add(new JobResumeInfo { JobId = "saved", DisplayName = "Saved" });
+        cfg.UnfinishedJobs.Add(new JobResumeInfo { JobId = "damaged", DisplayName = "Damaged" });
+        await temp.Store.SaveAsync(cfg);
+        var states = new JobStateStore(temp.Store, () => temp.Store.LoadOrCreateAsync());
+        await states.SaveEncryptedAsync(new EmailTransferJobState { JobId = "saved", DisplayName = "Saved", RunState = JobRunState.Failed });
+        await File.WriteAllTextAsync(states.GetJobStateFilePath("damaged"), "not.a.state");
+
+        var vm = new MainWindowViewModel(temp.Store);
+        await vm.LoadAsync();
+
+        Assert.Equal(["Saved", "Damaged"], vm.Tabs.Select(t => t.DisplayName));
+        Assert.Equal("Failed (resumable)", vm.Tabs[0].StatusText);
+        Assert.StartsWith("Could not restore job state: ", vm.Tabs[1].StatusText);
+        Assert.Equal("damaged", vm.Tabs[1].JobId);
     }
 }
