@@ -148,7 +148,7 @@ public sealed class EmailTransferJob
         await sourceClient.DisconnectAsync(true, cancellationToken);
     }
 
-    private static async Task ConnectAsync(
+    public static async Task ConnectAsync(
         ImapClient client,
         EmailAccountSpec spec,
         EmailAccountSecrets secrets,
