@@ -9,8 +9,8 @@ dir=$(cd "$(dirname "$0")" && pwd)
 run="$dir/run"
 port=${IMAP_TEST_PORT:-10143}
 # As root the mail processes run as Debian's dovecot user; otherwise as the user who starts it.
-user=$(id -un)
-[ "$user" = root ] && user=dovecot
+user=$(id -un) group=$(id -gn)
+[ "$user" = root ] && user=dovecot group=dovecot
 
 case "${1:-}" in
 start)
@@ -18,7 +18,8 @@ start)
         exit 0
     fi
     mkdir -p "$run/base" "$run/state" "$run/mail"
-    sed -e "s|@RUN@|$run|g" -e "s|@DIR@|$dir|g" -e "s|@USER@|$user|g" -e "s|@PORT@|$port|g" \
+    sed -e "s|@RUN@|$run|g" -e "s|@DIR@|$dir|g" -e "s|@USER@|$user|g" -e "s|@GROUP@|$group|g" \
+        -e "s|@PORT@|$port|g" \
         "$dir/dovecot.conf" > "$run/dovecot.conf"
     [ "$(id -u)" = 0 ] && chown -R "$user:" "$run/mail"
     /usr/sbin/dovecot -c "$run/dovecot.conf"
