@@ -69,6 +69,16 @@ public class ConfigWindowTests
             ("imap.example.org", 143, false, "/srv/mail", key),
             (again.DefaultImapHost, again.DefaultImapPort, again.DefaultSmtpUseSsl, again.DefaultStorageDirectory, again.EncryptionKeyBase64));
         Assert.DoesNotContain("stateFilePath", await File.ReadAllTextAsync(temp.Store.ConfigFilePath));
+
+        // A move onto config.json that fails for a moment, here on a directory in its place, is retried.
+        File.Delete(temp.Store.ConfigFilePath);
+        Directory.CreateDirectory(temp.Store.ConfigFilePath);
+        var save = vm.SaveCommand.ExecuteAsync(null);
+        await Task.Delay(300);
+        Directory.Delete(temp.Store.ConfigFilePath);
+        await save;
+        Assert.Equal(["config.json"], Directory.GetFiles(temp.Store.ConfigDirectory, "config.json*").Select(Path.GetFileName));
+        Assert.Equal(key, (await temp.Store.LoadOrCreateAsync()).Encryption.KeyBase64);
     }
 
     [Fact]

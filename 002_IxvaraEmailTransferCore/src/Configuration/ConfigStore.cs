@@ -130,15 +130,14 @@ public sealed class ConfigStore
         var tmp = Path.Combine(ConfigDirectory, $"config.json.tmp.{Guid.NewGuid():N}");
         await RetryAsync(async () =>
         {
-            await using (var stream = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            await using (var stream = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 await JsonSerializer.SerializeAsync(stream, config, m_jsonOptions, cancellationToken);
                 // Always persist the latest data on disk.
                 await stream.FlushAsync(cancellationToken);
             }
 
-            // If the move fails and is retried, the next attempt's CreateNew fails on the leftover
-            // temp file as well.
+            // A retry after a failed move writes the leftover temp file again.
             File.Move(tmp, ConfigFilePath, overwrite: true);
         }, cancellationToken);
 
