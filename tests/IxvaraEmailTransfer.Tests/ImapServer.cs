@@ -70,6 +70,21 @@ public sealed class ImapServer
         }
     }
 
+    /// <summary>
+    /// Runs doveadm against this server, e.g. "kick source" or "who", and returns its output.
+    /// </summary>
+    public string Doveadm(params string[] arguments)
+    {
+        var info = new ProcessStartInfo("doveadm") { RedirectStandardOutput = true };
+        info.ArgumentList.Add("-c");
+        info.ArgumentList.Add(Path.Combine(m_dir, "run", "dovecot.conf"));
+        arguments.ToList().ForEach(info.ArgumentList.Add);
+        using var doveadm = Process.Start(info)!;
+        var output = doveadm.StandardOutput.ReadToEnd();
+        doveadm.WaitForExit();
+        return output;
+    }
+
     public static async Task<ImapClient> ConnectAsync(string user, string password)
     {
         var client = new ImapClient();

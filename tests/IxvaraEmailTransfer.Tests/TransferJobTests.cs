@@ -111,6 +111,33 @@ public class TransferJobTests
     }
 
     [AvaloniaFact]
+    public async Task LostSourceConnection_FailsTheRun()
+    {
+        await m_server.ResetAsync(("INBOX", 3));
+        using var temp = new TempConfigStore();
+
+        var job = NewJob(temp.Store);
+        job.DestinationMode = "Imap";
+        job.DestHost = ImapServer.Host;
+        job.DestPort = ImapServer.Port;
+        job.DestUseSsl = false;
+        job.DestUsername = ImapServer.DestUser;
+        job.DestPassword = ImapServer.DestPassword;
+        // The server drops the source connection once the first message is copied.
+        job.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(job.TotalTransferred) && job.TotalTransferred == 1)
+            {
+                m_server.Doveadm("kick", ImapServer.SourceUser);
+                Thread.Sleep(200);
+            }
+        };
+        await RunAsync(job);
+
+        Assert.StartsWith("Failed: ", job.StatusText);
+    }
+
+    [AvaloniaFact]
     public async Task Cancel_StopsTheRun_KeepsTheJob_AndItResumes()
     {
         await m_server.ResetAsync(("INBOX", 3));

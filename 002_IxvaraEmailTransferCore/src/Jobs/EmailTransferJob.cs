@@ -105,10 +105,11 @@ public sealed class EmailTransferJob
                 {
                     message = await folder.GetMessageAsync(uid, cancellationToken);
                 }
-                catch
+                catch (MessageNotFoundException)
                 {
-                    // A message that cannot be fetched still counts as transferred, so the
-                    // counters reach their totals even when some messages are skipped.
+                    // A message the server no longer returns (expunged since the search) still
+                    // counts as transferred, so the counters reach their totals; any other fetch
+                    // error, such as a lost connection, fails the run.
                     snapshot.CurrentFolderTransferred++;
                     snapshot.TotalTransferred++;
                     onProgress(snapshot);
