@@ -111,7 +111,7 @@ public class TransferJobTests
     }
 
     [AvaloniaFact]
-    public async Task LostSourceConnection_FailsTheRun()
+    public async Task LostSourceConnection_FailsTheRun_AndClosesTheDestination()
     {
         await m_server.ResetAsync(("INBOX", 3));
         using var temp = new TempConfigStore();
@@ -135,6 +135,12 @@ public class TransferJobTests
         await RunAsync(job);
 
         Assert.StartsWith("Failed: ", job.StatusText);
+        for (var i = 0; i < 30 && m_server.Doveadm("who").Contains(ImapServer.DestUser + " "); i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.DoesNotContain(ImapServer.DestUser + " ", m_server.Doveadm("who"));
     }
 
     [AvaloniaFact]

@@ -43,11 +43,10 @@ public sealed class EmailTransferJob
         using var sourceClient = new ImapClient();
         await ConnectAsync(sourceClient, definition.SourceAccount, definition.SourceSecrets, cancellationToken);
 
-        ImapClient? destClient = null;
+        using var destClient = definition.Destination is ImapAppendDestination ? new ImapClient() : null;
         IMailFolder? destRoot = null;
-        if (definition.Destination is ImapAppendDestination imapDest)
+        if (destClient is not null && definition.Destination is ImapAppendDestination imapDest)
         {
-            destClient = new ImapClient();
             await ConnectAsync(destClient, imapDest.Account, imapDest.Secrets, cancellationToken);
             // Destination folders are created under the first personal namespace only; an account
             // with no personal namespace fails here.
