@@ -31,6 +31,16 @@ public class TransferJobTests
             SourcePassword = password
         };
 
+    private static void SetImapDestination(JobTabViewModel job)
+    {
+        job.DestinationMode = "Imap";
+        job.DestHost = ImapServer.Host;
+        job.DestPort = ImapServer.Port;
+        job.DestUseSsl = false;
+        job.DestUsername = ImapServer.DestUser;
+        job.DestPassword = ImapServer.DestPassword;
+    }
+
     private static async Task RunAsync(JobTabViewModel job)
     {
         await job.StartCommand.ExecuteAsync(null);
@@ -92,12 +102,7 @@ public class TransferJobTests
         using var temp = new TempConfigStore();
 
         var job = NewJob(temp.Store);
-        job.DestinationMode = "Imap";
-        job.DestHost = ImapServer.Host;
-        job.DestPort = ImapServer.Port;
-        job.DestUseSsl = false;
-        job.DestUsername = ImapServer.DestUser;
-        job.DestPassword = ImapServer.DestPassword;
+        SetImapDestination(job);
         await job.RefreshFoldersCommand.ExecuteAsync(null);
         await RunAsync(job);
 
@@ -117,12 +122,7 @@ public class TransferJobTests
         using var temp = new TempConfigStore();
 
         var job = NewJob(temp.Store);
-        job.DestinationMode = "Imap";
-        job.DestHost = ImapServer.Host;
-        job.DestPort = ImapServer.Port;
-        job.DestUseSsl = false;
-        job.DestUsername = ImapServer.DestUser;
-        job.DestPassword = ImapServer.DestPassword;
+        SetImapDestination(job);
         // The server drops the source connection once the first message is copied.
         job.PropertyChanged += (_, e) =>
         {
